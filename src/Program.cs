@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Linq;
 using Discord;
+using Discord.Net.Rest;
 using Discord.WebSocket;
 
 namespace DiscordGuildInfoTool
@@ -16,6 +17,10 @@ namespace DiscordGuildInfoTool
             Console.ForegroundColor = ConsoleColor.DarkGreen;
             Console.Title = "Discord Server Info Tool";
 
+            // These settings point the client at other servers, such as the stand-in in stubs/;
+            // unset, Discord.Net's own defaults stay.
+            string apiUrl = Environment.GetEnvironmentVariable("DISCORD_API_URL");
+
             // Without the GuildMembers intent, DownloadUsersAsync below cannot fill the member
             // cache, and GetUser for the bot may return null, which leaves no invite channel.
             _client = new DiscordSocketClient(new DiscordSocketConfig
@@ -23,7 +28,9 @@ namespace DiscordGuildInfoTool
                 GatewayIntents =
                     GatewayIntents.Guilds |
                     GatewayIntents.GuildMembers |
-                    GatewayIntents.GuildInvites
+                    GatewayIntents.GuildInvites,
+                GatewayHost = Environment.GetEnvironmentVariable("DISCORD_GATEWAY_URL"),
+                RestClientProvider = apiUrl == null ? DefaultRestClientProvider.Instance : _ => DefaultRestClientProvider.Instance(apiUrl)
             });
 
             _client.Log += LogAsync;
@@ -95,7 +102,7 @@ namespace DiscordGuildInfoTool
             }
             catch (Exception e)
             {
-                inviteUrl = "nvite error: " + e.Message;
+                inviteUrl = "Invite error: " + e.Message;
             }
 
             Console.WriteLine($"\n==============================");
