@@ -105,12 +105,12 @@ namespace DiscordGuildInfoTool
                 inviteUrl = "Invite error: " + e.Message;
             }
 
-            Console.WriteLine($"\n==============================");
+            Console.WriteLine("\n==============================");
             Console.WriteLine($"Guild ID: {guild.Id}");
             Console.WriteLine($"Server Age: {ageDays} days");
             Console.WriteLine($"Discord Invite: {inviteUrl}");
             Console.WriteLine($"When Server was created: {createdAt:yyyy-MM-dd HH:mm:ss} UTC");
-            Console.WriteLine($"==============================");
+            Console.WriteLine("==============================");
 
             await ExitSafely();
         }
