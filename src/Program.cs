@@ -30,7 +30,7 @@ namespace DiscordGuildInfoTool
                     GatewayIntents.GuildMembers |
                     GatewayIntents.GuildInvites,
                 GatewayHost = Environment.GetEnvironmentVariable("DISCORD_GATEWAY_URL"),
-                RestClientProvider = apiUrl == null ? DefaultRestClientProvider.Instance : _ => DefaultRestClientProvider.Instance(apiUrl)
+                RestClientProvider = url => DefaultRestClientProvider.Instance(apiUrl ?? url)
             });
 
             _client.Log += LogAsync;
